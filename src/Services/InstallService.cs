@@ -102,6 +102,9 @@ namespace Setup.Services
             UninstallService.RegisterUninstaller(installPath, GetVersionFromPosLib());
 
             // Post-install fresh
+            if (isFresh)
+                await System.Threading.Tasks.Task.Run(() => ExecutePostInstallFresh(installPath));
+
             if (isFresh && config.InstallPrerequisites)
             {
                 try
