@@ -232,7 +232,7 @@ namespace Setup.Services
                 destFile = Path.Combine(installPath, Path.GetFileName(cmd.Source));
             }
 
-            try { File.Copy(cmd.Source, destFile, true); } catch { }
+            File.Copy(cmd.Source, destFile, true);
         }
 
         private void ExecuteCopyIfNew(SetupCommand cmd, string installPath)
@@ -267,7 +267,7 @@ namespace Setup.Services
                 if (!string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir))
                     Directory.CreateDirectory(destDir);
 
-                try { File.Copy(file, destFile, true); } catch { }
+                File.Copy(file, destFile, true);
             }
         }
 

@@ -146,14 +146,14 @@ namespace Setup.Services
                     {
                         using (var key = Registry.LocalMachine.OpenSubKey(fontRegKey, true))
                         {
-                            key?.SetValue(regName, fontFile, RegistryValueKind.String);
+                            key?.SetValue(regName, destPath, RegistryValueKind.String);
                         }
                     }
                     catch
                     {
                         using (var key = Registry.CurrentUser.OpenSubKey(fontRegKey, true))
                         {
-                            key?.SetValue(regName, fontFile, RegistryValueKind.String);
+                            key?.SetValue(regName, destPath, RegistryValueKind.String);
                         }
                     }
                 }
@@ -194,7 +194,8 @@ namespace Setup.Services
                             CreateNoWindow = true,
                             UseShellExecute = true
                         };
-                        Process.Start(psi)?.WaitForExit(120000);
+                        using (var process = Process.Start(psi))
+                            process?.WaitForExit(120000);
                     }
                     catch { }
                 });

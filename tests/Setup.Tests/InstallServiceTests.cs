@@ -87,6 +87,28 @@ namespace Setup.Tests
         }
 
         [Fact]
+        public async Task CopyOntoLockedFileFailsTheInstall()
+        {
+            string root = InstallRun.NewFolder();
+            string release = Path.Combine(root, "Release");
+            string install = Path.Combine(root, "Install");
+            InstallRun.WriteFile(Path.Combine(release, "PosLib.dll"), "nou");
+            InstallRun.WriteFile(Path.Combine(release, "Assets", "logo.txt"), "nou");
+            string setupPos = "[Variables]\nRELEASE=" + release + "\n[Install]\n" +
+                "Copy=" + Path.Combine("${RELEASE}", "PosLib.dll") + "\n" +
+                "CopyAll=" + Path.Combine("${RELEASE}", "Assets") + "|Assets\n";
+            await InstallRun.InstallAsync(setupPos, install, SetupMode.Update);
+
+            foreach (string locked in new[] { "PosLib.dll", Path.Combine("Assets", "logo.txt") })
+            {
+                using (new FileStream(Path.Combine(install, locked), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    await Assert.ThrowsAsync<IOException>(() => InstallRun.InstallAsync(setupPos, install, SetupMode.Update));
+                }
+            }
+        }
+
+        [Fact]
         public async Task MissingSetupPosThrows()
         {
             File.Delete(InstallRun.SetupPosPath);
