@@ -78,7 +78,7 @@ namespace Setup.Pages
         {
             var tb = new TextBlock
             {
-                FontFamily = (System.Windows.Media.FontFamily)FindResource("FontDMSans"),
+                FontFamily = (FontFamily)FindResource("FontDMSans"),
                 FontSize = 12,
                 Foreground = (Brush)FindResource("SuccessGreen"),
                 Margin = new System.Windows.Thickness(0, 2, 0, 0)
@@ -99,7 +99,7 @@ namespace Setup.Pages
         {
             var tb = new TextBlock
             {
-                FontFamily = (System.Windows.Media.FontFamily)FindResource("FontDMSans"),
+                FontFamily = (FontFamily)FindResource("FontDMSans"),
                 FontSize = 12,
                 Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x6B, 0x6B)),
                 Margin = new System.Windows.Thickness(0, 2, 0, 0),

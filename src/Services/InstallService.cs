@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Windows.Threading;
+using System.Threading.Tasks;
 using Setup.Models;
 
 namespace Setup.Services
@@ -16,7 +16,7 @@ namespace Setup.Services
         private int _currentStep;
         private SetupPosConfig _setupConfig;
 
-        public async System.Threading.Tasks.Task InstallAsync(InstallConfig config, IProgress<InstallProgress> progress)
+        public async Task InstallAsync(InstallConfig config, IProgress<InstallProgress> progress)
         {
             bool isFresh = config.Mode == SetupMode.FreshInstall;
 
@@ -74,27 +74,27 @@ namespace Setup.Services
 
             // Step 1: Oprire aplicatii
             ReportStep(progress, "Se opresc aplicatiile active...");
-            await System.Threading.Tasks.Task.Run(() => StopRunningProcesses());
+            await Task.Run(() => StopRunningProcesses());
 
             // Step 2: Foldere
             ReportStep(progress, "Se creeaza structura de foldere...");
-            await System.Threading.Tasks.Task.Run(() => ExecuteDirectories(installPath));
+            await Task.Run(() => ExecuteDirectories(installPath));
 
             // Step 3: Copii
             ReportStep(progress, "Se copiaza fisierele...");
-            await System.Threading.Tasks.Task.Run(() => ExecuteFileCopies(installPath, isFresh));
+            await Task.Run(() => ExecuteFileCopies(installPath, isFresh));
 
             // Step 4: Cleanup
             ReportStep(progress, "Se sterg fisierele vechi...");
-            await System.Threading.Tasks.Task.Run(() => ExecuteCleanup(installPath));
+            await Task.Run(() => ExecuteCleanup(installPath));
 
             // Step 5: INI
             ReportStep(progress, "Se actualizeaza configurarea...");
-            await System.Threading.Tasks.Task.Run(() => ExecuteWriteIni(installPath));
+            await Task.Run(() => ExecuteWriteIni(installPath));
 
             // Step 6: Shortcuts
             ReportStep(progress, "Se creeaza shortcut-urile...");
-            await System.Threading.Tasks.Task.Run(() => ExecuteShortcuts(installPath, config));
+            await Task.Run(() => ExecuteShortcuts(installPath, config));
 
             // Step 7: Registry
             ReportStep(progress, "Se scrie in registry...");
@@ -103,7 +103,7 @@ namespace Setup.Services
 
             // Post-install fresh
             if (isFresh)
-                await System.Threading.Tasks.Task.Run(() => ExecutePostInstallFresh(installPath));
+                await Task.Run(() => ExecutePostInstallFresh(installPath));
 
             if (isFresh && config.InstallPrerequisites)
             {
