@@ -7,7 +7,7 @@ namespace Setup.Models
     public enum SetupAction
     {
         Copy,            // Copy single file
-        CopyIfNew,       // Copy only if newer version
+        CopyIfNew,       // Copy only if the file is missing
         CopyAll,         // Copy all files from folder
         Delete,          // Delete single file
         RmDir,           // Delete folder
@@ -16,7 +16,7 @@ namespace Setup.Models
         Shortcut,        // Desktop/Start shortcut
         DeleteShortcut,  // Delete shortcut
         WriteIni,        // Write .ini parameter
-        WriteIniFNew,    // Write only if value is new
+        WriteIniFNew,    // Write only if the key is missing
         Exec,            // Execute external command
         DeleteRegKey     // Delete registry key
     }
